@@ -23,6 +23,12 @@ namespace BelneVel.WNS_Scheduler.Tests
 		{
 			using(ServiceRun run = new ServiceRun())
 			{
+				// Eine Assembly mit nicht ladbaren Typen (ohne xunit.abstractions) haelt die Liste nicht auf,
+				// und Actions, das erst nach dem ersten Tick erscheint, wird noch gefunden
+				string actions = Path.Combine(run.ServiceDirectory, "Actions");
+				File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "xunit.execution.desktop.dll"), Path.Combine(actions, "xunit.execution.desktop.dll"));
+				Directory.Move(actions, actions + ".aside");
+				ThreadPool.QueueUserWorkItem(state => { Thread.Sleep(8000); Directory.Move(actions + ".aside", actions); });
 				run.Start();
 				Assert.True(ServiceRun.WaitFor(() => run.Lines() >= 2, 30));
 				string[] lines = File.ReadAllLines(run.LogFile);

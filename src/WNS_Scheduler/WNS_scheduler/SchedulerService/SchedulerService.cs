@@ -150,15 +150,20 @@ namespace BelneVel.WNS_Scheduler
 				if(schedulerTimer != null)
 					schedulerTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
-				// Ist die Liste leer
-				if(actions == null)
-					GetConfiguredActions();
+				try
+				{
+					// Ist die Liste leer
+					if(actions == null)
+						GetConfiguredActions();
 
-				DoActions();
-
-				// Timer starten
-				if(schedulerTimer != null)
-					schedulerTimer.Change(timerInterval, Timeout.Infinite);
+					DoActions();
+				}
+				finally
+				{
+					// Timer starten, auch nach einem Fehler
+					if(schedulerTimer != null)
+						schedulerTimer.Change(timerInterval, Timeout.Infinite);
+				}
 			}
             catch (Exception ex)
             {
@@ -322,11 +327,20 @@ namespace BelneVel.WNS_Scheduler
 				}
 				if(assembly != null)
 				{
-					// Die Klassen der Assembly
-					foreach(Type actionType in assembly.GetTypes())
+					// Die Klassen der Assembly, ohne die nicht ladbaren
+					Type[] actionTypes;
+					try
+					{
+						actionTypes = assembly.GetTypes();
+					}
+					catch(ReflectionTypeLoadException ex)
+					{
+						actionTypes = ex.Types;
+					}
+					foreach(Type actionType in actionTypes)
 					{
 						// Ist das interface vorhanden
-						if(actionType.GetInterface("ISchedulerActionInterface", true) != null)
+						if(actionType != null && actionType.GetInterface("ISchedulerActionInterface", true) != null)
 						{
 							// Ein Objekt erzeugen
 							try 
