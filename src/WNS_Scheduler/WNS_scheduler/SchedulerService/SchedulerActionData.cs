@@ -17,7 +17,7 @@ namespace BelneVel.WNS_Scheduler
 		/// <summary>
 		/// Zhler
 		/// </summary>
-		private static ushort golbalId = 1;
+		private static ushort globalId = 1;
 		/// <summary>
 		/// ID
 		/// </summary>
@@ -145,7 +145,7 @@ namespace BelneVel.WNS_Scheduler
 			actionTypeName = type.FullName;
 			actionAssemblyName = type.Assembly.Location;
 			executeActionDelegate = (ExecuteActionDelegate)Delegate.CreateDelegate(typeof(ExecuteActionDelegate), schedulerActionInterface, "ExecuteAction");
-			Id = golbalId++;
+			Id = globalId++;
 			lastExecutionTime = DateTime.MinValue;
 
 			if(acd != null)

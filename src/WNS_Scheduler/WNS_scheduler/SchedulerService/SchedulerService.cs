@@ -518,7 +518,7 @@ namespace BelneVel.WNS_Scheduler
 				// Eventhandling 
 				crossProcess.EnableRaisingEvents = true;
 				// Eventhandler zuweisen
-				crossProcess.Exited += new EventHandler(OnCrosssExited);
+				crossProcess.Exited += new EventHandler(OnCrossExited);
 				isCrossRunning = true;
 			}
 			catch(Exception)
@@ -533,7 +533,7 @@ namespace BelneVel.WNS_Scheduler
 		/// </summary>
 		/// <param name="sender"></param>
 		/// <param name="ea"></param>
-		private void OnCrosssExited(object sender, EventArgs ea)
+		private void OnCrossExited(object sender, EventArgs ea)
 		{
 			crossProcess = null;
 			isCrossRunning = false;
