@@ -93,7 +93,7 @@ namespace BelneVel.WNS_Scheduler
 		/// </summary>
 		private void InitializeComponent()
 		{
-			ServiceName = "LANDALIA Scheduler Service";
+			ServiceName = ProjectInstaller.SchedulerServiceName;
 		}
 
 		/// <summary>
